@@ -1,0 +1,7 @@
+namespace ADReportingCLI
+{
+    public class ADReportingCLIConstants
+    {
+        public const string MODULE = "ADReporting";
+    }
+}
