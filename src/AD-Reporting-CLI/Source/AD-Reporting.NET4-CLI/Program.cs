@@ -38,13 +38,14 @@ namespace ADReportingCLI
 
                 if (cla.EnableLogging)
                 {
-                    var pathLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), Settings.Default.LogPath);
+                    var pathLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create), Settings.Default.LogPath);
                     pathLog = Path.Combine(pathLog, Settings.Default.LogFileName);
+                    Logger.FilePath = pathLog;
                     Logger.Info("The file path is :" + pathLog);
                 }
 
                 Logger.Info("Application starting..");
-                Logger.Info("Command line arguments: {0}" + args?.ToString());
+                Logger.Info("Command line arguments: " + string.Join(" ", args));
 
                 if (!string.IsNullOrEmpty(cla.Language))
                 {

@@ -146,6 +146,11 @@ namespace ADReportingCLI.CommandLine
                     queryInfo.QuickFilter = (QuickFilterType?)(Enum.Parse(typeof(QuickFilterType), args.QuickFilter, true));
                     switch (queryInfo.QuickFilter)
                     {
+                        case QuickFilterType.RecentlyCreated:
+                        case QuickFilterType.RecentlyModified:
+                        case QuickFilterType.PasswordsExpireinDays:
+                        case QuickFilterType.LockedOutForDays:
+                        case QuickFilterType.InactiveDays:
                         case QuickFilterType.Expired:
                         case QuickFilterType.NotExpiredOrExpireInXDays:
                         case QuickFilterType.LastLogonMoreThanNDays:
@@ -176,7 +181,7 @@ namespace ADReportingCLI.CommandLine
             {
                 switch (args.Format.Value)
                 {
-                    case ExportFormat.DB:
+                    case ExportFormat.Database:
                         exportInfo = new DatabaseExportInfo
                         {
                             ConnectionString = args.DBConnectionString,
@@ -194,14 +199,14 @@ namespace ADReportingCLI.CommandLine
                         };
                         break;
 
-                    case ExportFormat.XLS:
+                    case ExportFormat.Excel93:
                         exportInfo = new XLSExportInfo
                         {
                             FilePath = args.FileName,
                             ExportOptions = FileExportOption.Override,
                         };
                         break;
-                    case ExportFormat.XLSX:
+                    case ExportFormat.Excel2007:
                         exportInfo = new XLSXExportInfo
                         {
                             FilePath = args.FileName,
