@@ -1,0 +1,14 @@
+namespace ADReportingLib.Management
+{
+    public enum ActionType
+    {
+        Enable,
+        Disable,
+        Delete,
+        Move,
+        AddToGroup,
+        RemoveFromGroup,
+        RemoveFromAllGroups,
+        SetExpiryDate
+    }
+}
