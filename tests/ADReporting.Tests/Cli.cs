@@ -4,9 +4,7 @@ using System.Net;
 
 namespace ADReporting.Tests
 {
-    /// <summary>
-    /// Runs the built program as a user does, and reads and writes the test domain that tests/run starts
-    /// </summary>
+    /// <summary>Runs the built program as a user does; reads and writes the test domain</summary>
     public static class Cli
     {
         public const string Password = "Passw0rd!2026";
@@ -26,7 +24,6 @@ namespace ADReporting.Tests
             return output;
         }
 
-        /// <summary>The domain's arguments, then these</summary>
         public static string RunOnDomain(params string[] args) => Run(Domain.Concat(args).ToArray());
 
         public static string MakeOU()

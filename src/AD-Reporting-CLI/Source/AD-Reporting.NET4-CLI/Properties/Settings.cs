@@ -4,47 +4,24 @@ namespace ADReportingCLI.Properties
 {
     internal sealed class Settings : ApplicationSettingsBase
     {
-        private static readonly Settings defaultInstance = (Settings)Synchronized(new Settings());
-
-        public static Settings Default
-        {
-            get { return defaultInstance; }
-        }
+        public static Settings Default { get; } = (Settings)Synchronized(new Settings());
 
         [ApplicationScopedSetting, DefaultSettingValue("en-US")]
-        public string DefaultLanguage
-        {
-            get { return (string)this["DefaultLanguage"]; }
-        }
+        public string DefaultLanguage => (string)this["DefaultLanguage"];
 
         [ApplicationScopedSetting, DefaultSettingValue(";")]
-        public char OUsSplitCharacter
-        {
-            get { return (char)this["OUsSplitCharacter"]; }
-        }
+        public char OUsSplitCharacter => (char)this["OUsSplitCharacter"];
 
         [ApplicationScopedSetting, DefaultSettingValue("ADReporting")]
-        public string LogPath
-        {
-            get { return (string)this["LogPath"]; }
-        }
+        public string LogPath => (string)this["LogPath"];
 
         [ApplicationScopedSetting, DefaultSettingValue("ADReportingCLI.log")]
-        public string LogFileName
-        {
-            get { return (string)this["LogFileName"]; }
-        }
+        public string LogFileName => (string)this["LogFileName"];
 
         [ApplicationScopedSetting, DefaultSettingValue("ColumnsSettings.xml")]
-        public string ColumnsSettingsFilePath
-        {
-            get { return (string)this["ColumnsSettingsFilePath"]; }
-        }
+        public string ColumnsSettingsFilePath => (string)this["ColumnsSettingsFilePath"];
 
         [ApplicationScopedSetting, DefaultSettingValue("SchedulerSettings.xml")]
-        public string SchedulerSettingsFilePath
-        {
-            get { return (string)this["SchedulerSettingsFilePath"]; }
-        }
+        public string SchedulerSettingsFilePath => (string)this["SchedulerSettingsFilePath"];
     }
 }

@@ -15,9 +15,7 @@ namespace ADReportingLib.ActiveDirectory
     public static class ADQuery
     {
         #region Constants
-        /// <summary>
-        /// The hidden column that holds each object's DN
-        /// </summary>
+        /// <summary>The hidden column of each object's DN</summary>
         public const string DNColumn = "distinguishedName";
         private const int LdapPort = 389;
         private const int PageSize = 500;
@@ -25,9 +23,7 @@ namespace ADReportingLib.ActiveDirectory
         #endregion
 
         #region Methods
-        /// <summary>
-        /// Binds to the first of the DCs that answers, else to the domain
-        /// </summary>
+        /// <summary>Binds to the first of the DCs that answers, else to the domain</summary>
         public static LdapConnection Connect(QueryInfo queryInfo)
         {
             var servers = (queryInfo.DCs ?? new string[0]).Concat(new[] { queryInfo.DomainName }).ToArray();
@@ -57,9 +53,7 @@ namespace ADReportingLib.ActiveDirectory
             }
         }
 
-        /// <summary>
-        /// The report: a column per column ID, a row per object, filtered and sorted
-        /// </summary>
+        /// <summary>The report: a column per column ID, a row per object, filtered and sorted</summary>
         public static DataView GetData(QueryInfo queryInfo, ColumnsSettings columnsSettings, LdapConnection connection)
         {
             var columns = queryInfo.ColumnsIDs.Split(',').Select(columnsSettings.GetColumnByID).ToArray();
@@ -138,6 +132,7 @@ namespace ADReportingLib.ActiveDirectory
             var now = DateTime.UtcNow;
             var past = now.AddDays(-days);
             var future = now.AddDays(days);
+            var pastFileTime = past.ToFileTimeUtc();
 
             switch (queryInfo.QuickFilter.Value)
             {
@@ -146,22 +141,22 @@ namespace ADReportingLib.ActiveDirectory
                 case QuickFilterType.RecentlyModified:
                     return "(whenChanged>=" + past.ToString("yyyyMMddHHmmss.0Z") + ")";
                 case QuickFilterType.PasswordsExpireinDays:
-                    var maxPasswordAge = GetMaxPasswordAge(connection);
+                    var maxPasswordAge = GetMaxPasswordAge(queryInfo, connection);
                     return Between("pwdLastSet", now - maxPasswordAge, future - maxPasswordAge);
                 case QuickFilterType.LockedOutForDays:
-                    return "(lockoutTime>=" + past.ToFileTimeUtc() + ")";
+                    return "(lockoutTime>=" + pastFileTime + ")";
                 case QuickFilterType.InactiveDays:
-                    return "(|(lastLogonTimestamp<=" + past.ToFileTimeUtc() + ")(!(lastLogonTimestamp=*)))";
+                    return "(|(lastLogonTimestamp<=" + pastFileTime + ")(!(lastLogonTimestamp=*)))";
                 case QuickFilterType.Expired:
                     return Between("accountExpires", past, now);
                 case QuickFilterType.NotExpiredOrExpireInXDays:
                     return Between("accountExpires", now, future);
                 case QuickFilterType.LastLogonMoreThanNDays:
-                    return "(lastLogonTimestamp<=" + past.ToFileTimeUtc() + ")";
+                    return "(lastLogonTimestamp<=" + pastFileTime + ")";
                 case QuickFilterType.LastLogonLessThanNDays:
-                    return "(lastLogonTimestamp>=" + past.ToFileTimeUtc() + ")";
+                    return "(lastLogonTimestamp>=" + pastFileTime + ")";
                 default:
-                    maxPasswordAge = GetMaxPasswordAge(connection);
+                    maxPasswordAge = GetMaxPasswordAge(queryInfo, connection);
                     return Between("pwdLastSet", past - maxPasswordAge, now - maxPasswordAge);
             }
         }
@@ -171,13 +166,9 @@ namespace ADReportingLib.ActiveDirectory
             return string.Format("(&({0}>={1})({0}<={2}))", attribute, from.ToFileTimeUtc(), to.ToFileTimeUtc());
         }
 
-        /// <summary>
-        /// The domain's maxPwdAge, read from the domain root
-        /// </summary>
-        private static TimeSpan GetMaxPasswordAge(LdapConnection connection)
+        private static TimeSpan GetMaxPasswordAge(QueryInfo queryInfo, LdapConnection connection)
         {
-            var rootDse = (SearchResponse)connection.SendRequest(new SearchRequest("", "(objectClass=*)", SearchScope.Base, "defaultNamingContext"));
-            var domainRoot = (string)rootDse.Entries[0].Attributes["defaultNamingContext"][0];
+            var domainRoot = "DC=" + queryInfo.DomainName.Replace(".", ",DC=");
             var domain = (SearchResponse)connection.SendRequest(new SearchRequest(domainRoot, "(objectClass=*)", SearchScope.Base, "maxPwdAge"));
             return TimeSpan.FromTicks(-long.Parse((string)domain.Entries[0].Attributes["maxPwdAge"][0]));
         }

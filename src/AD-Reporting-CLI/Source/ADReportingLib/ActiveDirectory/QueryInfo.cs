@@ -11,9 +11,6 @@ namespace ADReportingLib.ActiveDirectory
 
         public string[] OUs { get; set; }
 
-        /// <summary>
-        /// Comma separated column IDs
-        /// </summary>
         public string ColumnsIDs { get; set; }
 
         public ObjectClass ObjectClasses { get; set; }
@@ -22,9 +19,7 @@ namespace ADReportingLib.ActiveDirectory
 
         public string[] DCs { get; set; }
 
-        /// <summary>
-        /// Seconds; -1 for the default
-        /// </summary>
+        /// <summary>Seconds; -1 for the default</summary>
         public int ClientTimeout { get; set; }
 
         public string Username { get; set; }

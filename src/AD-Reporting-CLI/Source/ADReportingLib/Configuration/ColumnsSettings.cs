@@ -18,9 +18,6 @@ namespace ADReportingLib.Configuration
         [XmlAttribute]
         public string ID { get; set; }
 
-        /// <summary>
-        /// The column's header
-        /// </summary>
         [XmlAttribute]
         public string Name { get; set; }
 
@@ -36,9 +33,6 @@ namespace ADReportingLib.Configuration
         [XmlAttribute]
         public string ID { get; set; }
 
-        /// <summary>
-        /// Comma separated column IDs
-        /// </summary>
         [XmlAttribute]
         public string ColumnIDs { get; set; }
     }

@@ -11,13 +11,8 @@ namespace ADReportingLib.Management
     public static class ActionsExecuter
     {
         /// <summary>
-        /// Runs every action on every object of the query's report
+        /// Runs every action on every object of the query's report; an object fails when any action on it fails
         /// </summary>
-        /// <param name="objectsCount">Objects in the report</param>
-        /// <param name="successCount">Objects on which every action succeeded</param>
-        /// <param name="permissionFailedCount">Objects with an action refused for insufficient access rights</param>
-        /// <param name="failedCount">Objects with an action that failed</param>
-        /// <param name="failedNames">The DNs of the failed objects</param>
         public static void ExecuteActions(QueryInfo queryInfo, List<Actions.Action> actions, ColumnsSettings columnsSettings,
                                           out int objectsCount, out int successCount, out int permissionFailedCount,
                                           out int failedCount, out List<string> failedNames)

@@ -4,13 +4,13 @@ namespace ADReportingLib.Exporting.Database
     {
         /// <summary>Insert into the existing table</summary>
         None,
-        /// <summary>Create the table if it is missing</summary>
+        /// <summary>Create if missing</summary>
         Create,
-        /// <summary>Empty the existing table first</summary>
+        /// <summary>Empty it first</summary>
         Truncate,
-        /// <summary>Drop the table if present, then create it</summary>
+        /// <summary>Drop if present, create</summary>
         Drop,
-        /// <summary>Create the table; fails when it exists</summary>
+        /// <summary>Create; fails when it exists</summary>
         Fail
     }
 
