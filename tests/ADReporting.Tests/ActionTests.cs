@@ -54,7 +54,7 @@ namespace ADReporting.Tests
             var users = new[] { "temp1", "temp2" }.Select(n => Cli.AddUser(ou, n, 544)).ToArray();
             var file = Path.GetTempFileName();
             var query = $"<QueryInfo><OUs><string>{ou}</string></OUs><ColumnsIDs>Name,Email</ColumnsIDs><ObjectClasses>Users</ObjectClasses>"
-                + "<DomainName>example.test</DomainName><DCs><string>localhost</string></DCs><Username>Administrator@example.test</Username>"
+                + "<DomainName>example.test</DomainName><DCs><string>dc1.example.test</string></DCs><Username>Administrator@example.test</Username>"
                 + $"<Password>{Cli.Password}</Password><DataSort>Name DESC</DataSort></QueryInfo>";
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "SchedulerSettings.xml"),
                 "<SchedulerSettings xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><Schedules>"

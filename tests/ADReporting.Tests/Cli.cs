@@ -9,8 +9,8 @@ namespace ADReporting.Tests
     {
         public const string Password = "Passw0rd!2026";
         public const string ConnectionString = "Host=localhost;Username=postgres;Password=" + Password + ";Database=postgres";
-        public static readonly string[] Domain = { "/domain:example.test", "/dc:localhost", "/username:Administrator@example.test", "/password:" + Password };
-        private static readonly LdapConnection Connection = new(new LdapDirectoryIdentifier("localhost", 389), new NetworkCredential("Administrator@example.test", Password), AuthType.Basic);
+        public static readonly string[] Domain = { "/domain:example.test", "/dc:dc1.example.test", "/username:Administrator@example.test", "/password:" + Password };
+        private static readonly LdapConnection Connection = new(new LdapDirectoryIdentifier("dc1.example.test", 636), new NetworkCredential("Administrator@example.test", Password), AuthType.Basic) { SessionOptions = { SecureSocketLayer = true } };
 
         public static string Run(params string[] args) => RunIn(null, args);
 

@@ -33,7 +33,7 @@ namespace ADReporting.Tests
         [InlineData("/domain:d /ou:o /columns:Name /format:db /connectionstring:x", "The table name is missing")]
         [InlineData("/domain:d /ou:o /columns:Name /action:move", "The action parameter is missing")]
         [InlineData("/domain:d /ou:o /columns:Name /action:setexpirydate /actionparam:x", "The action parameter is not a valid date")]
-        [InlineData("/domain:example.test /dc:localhost /username:Administrator@example.test /password:wrong /ou:o /columns:Name /action:delete", "The supplied credential is invalid")]
+        [InlineData("/domain:example.test /dc:dc1.example.test /username:Administrator@example.test /password:wrong /ou:o /columns:Name /action:delete", "The supplied credential is invalid")]
         public void Prints_the_error_of_bad_arguments(string args, string message)
         {
             Assert.Contains("Error: " + message, Cli.Run(args.Split(' ')));

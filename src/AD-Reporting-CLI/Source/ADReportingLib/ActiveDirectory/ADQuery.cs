@@ -18,6 +18,7 @@ namespace ADReportingLib.ActiveDirectory
         /// <summary>The hidden column of each object's DN</summary>
         public const string DNColumn = "distinguishedName";
         private const int LdapPort = 389;
+        private const int LdapsPort = 636;
         private const int PageSize = 500;
         private const int ServerDown = 81;
         #endregion
@@ -29,7 +30,7 @@ namespace ADReportingLib.ActiveDirectory
             var servers = (queryInfo.DCs ?? new string[0]).Concat(new[] { queryInfo.DomainName }).ToArray();
             for (var i = 0; ; i++)
             {
-                var connection = new LdapConnection(new LdapDirectoryIdentifier(servers[i], LdapPort));
+                var connection = new LdapConnection(new LdapDirectoryIdentifier(servers[i], string.IsNullOrEmpty(queryInfo.Username) ? LdapPort : LdapsPort));
                 connection.SessionOptions.ProtocolVersion = 3;
                 connection.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
                 if (queryInfo.ClientTimeout > 0)
@@ -38,6 +39,7 @@ namespace ADReportingLib.ActiveDirectory
                 }
                 if (!string.IsNullOrEmpty(queryInfo.Username))
                 {
+                    connection.SessionOptions.SecureSocketLayer = true;
                     connection.AuthType = AuthType.Basic;
                     connection.Credential = new NetworkCredential(queryInfo.Username, queryInfo.Password);
                 }
