@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using ADReportingLib.ActiveDirectory;
 using ADReportingLib.Configuration;
 using ADReportingLib.Data.Filtering;
