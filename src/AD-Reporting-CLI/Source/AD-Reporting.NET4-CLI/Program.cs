@@ -54,7 +54,7 @@ namespace ADReportingCLI
 
                 var columnsSettings = ColumnsSettings.Load(Utilities.GetFullPathRelativeToAssembly(Settings.Default.ColumnsSettingsFilePath));
 
-                CommandLine.CommandLineManager.ExecuteCommandLineArgs(cla, columnsSettings);
+                CommandLineManager.ExecuteCommandLineArgs(cla, columnsSettings);
 
                 Environment.ExitCode = 0;
             }

@@ -324,8 +324,7 @@ namespace ADReportingCLI.CommandLine
                     {
                         throw new ArgumentException(Resources.ErrorMissingActionParameter);
                     }
-                    DateTime dt;
-                    if (!DateTime.TryParse(ActionParameter, out dt))
+                    if (!DateTime.TryParse(ActionParameter, out _))
                     {//only DateTime format will be accepted
                         throw new ArgumentException(Resources.ErrorInvalidActionParameterDateFormat);
                     }

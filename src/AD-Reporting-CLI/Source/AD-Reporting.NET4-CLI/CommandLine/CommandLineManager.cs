@@ -86,7 +86,7 @@ namespace ADReportingCLI.CommandLine
                         Console.WriteLine(Resources.ActionReportFailedCount, actionReportFailedCount);
                         if (actionReportFailedCount > 0)
                         {
-                            Console.WriteLine(Resources.ActionReportFailedNames, string.Join(",", actionReportFailedNames.ToArray()));
+                            Console.WriteLine(Resources.ActionReportFailedNames, string.Join(",", actionReportFailedNames));
                         }
                     }
                 }

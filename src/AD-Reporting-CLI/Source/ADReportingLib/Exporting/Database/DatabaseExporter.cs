@@ -42,7 +42,7 @@ namespace ADReportingLib.Exporting.Database
                     {
                         for (var i = 0; i < row.Length; i++)
                         {
-                            command.Parameters.AddWithValue("p" + i, row[i].Length == 0 ? (object)DBNull.Value : row[i]);
+                            command.Parameters.AddWithValue("p" + i, row[i].Length == 0 ? DBNull.Value : row[i]);
                         }
                         command.ExecuteNonQuery();
                     }
